@@ -254,6 +254,7 @@ namespace plugins
             // number. The invoice number itself is set as a side effect of the conversion below.
             // Both fields are static and shared across all instances and calls.
             gsXmlPrefeitura = xmlResp;
+            gsNumeroNota = "";
             Stream streamResp = new MemoryStream(512000);
             byte[] bufferResp = Encoding.UTF8.GetBytes(xmlResp);
             streamResp.Write(bufferResp, 0, bufferResp.Length);
@@ -270,9 +271,7 @@ namespace plugins
             bufferEnvio = new byte[streamEnvio.Length];
             streamEnvio.Read(bufferEnvio, 0, (int)streamEnvio.Length);
             resposta = System.Text.Encoding.UTF8.GetString(bufferEnvio);
-            // Archiving runs only when some conversion has set gsNumeroNota. That field is never
-            // reset here, so a query that finds no invoice can archive its reply under a number
-            // left over from an earlier call.
+            // Archiving runs only when the conversion of this reply has set gsNumeroNota.
             if (gsNumeroNota != "")
             {
                 GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
@@ -312,6 +311,7 @@ namespace plugins
             string xmlResp = servicos.ConsultarNFSePorRPS(xmlEnvio);
             Log.WriteLine("RESPOSTA\r\n" + xmlResp);
             gsXmlPrefeitura = xmlResp;
+            gsNumeroNota = "";
 
             Stream streamResp = new MemoryStream(512000);
             byte[] bufferResp = Encoding.UTF8.GetBytes(xmlResp);
@@ -370,6 +370,7 @@ namespace plugins
             string xmlResp = servicos.ConsultarNfse(xmlEnvio);
             Log.WriteLine("RESPOSTA\r\n" + xmlResp);
             gsXmlPrefeitura = xmlResp;
+            gsNumeroNota = "";
 
             Stream streamResp = new MemoryStream(512000);
             byte[] bufferResp = Encoding.UTF8.GetBytes(xmlResp);
@@ -486,6 +487,7 @@ namespace plugins
                 string xmlResp = servicos.CancelarNfse(xmlCancelamento);
                 Log.WriteLine("RESPOSTA\r\n" + xmlResp);
                 gsXmlPrefeitura = xmlResp;
+                gsNumeroNota = "";
                 Stream streamResp = new MemoryStream(512000);
                 byte[] bufferResp = Encoding.UTF8.GetBytes(xmlResp);
                 streamResp.Write(bufferResp, 0, bufferResp.Length);
@@ -581,6 +583,7 @@ namespace plugins
             string xmlResp = servicos.CancelarNfse(xmlCancelamento);
             Log.WriteLine("RESPOSTA\r\n" + xmlResp);
             gsXmlPrefeitura = xmlResp;
+            gsNumeroNota = "";
             Stream streamResp = new MemoryStream(512000);
             byte[] bufferResp = Encoding.UTF8.GetBytes(xmlResp);
             streamResp.Write(bufferResp, 0, bufferResp.Length);
@@ -1291,12 +1294,12 @@ namespace plugins
                     // When a message comes back with no code, the raw reply is checked. If its
                     // first Codigo element reads "99999", the batch is reported as Situacao 2
                     // instead of 3. The code is taken from the matching Codigo element by
-                    // position, and the text always from the first Mensagem element.
+                    // position, and the text from the matching Mensagem element.
                     if (xmlnodelist[0].InnerText == "99999")
                     {
                         Situacao = 2;
                         dest.MensagemRetorno[i].Codigo = xmlnodelist[i].InnerText.Length > 4 ? xmlnodelist[i].InnerText.Substring(1, 4) : xmlnodelist[i].InnerText;
-                        dest.MensagemRetorno[i].Mensagem = xmlnodelistMsg[0].InnerText;
+                        dest.MensagemRetorno[i].Mensagem = xmlnodelistMsg[i].InnerText;
                     }
                 }
 
@@ -1381,14 +1384,13 @@ namespace plugins
                 nfseDest.ValoresNfse.BaseCalculoSpecified = false;
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
-                // The net value subtracts each tax only when its Specified flag is false. A
-                // specified tax contributes 0.
+                // The net value subtracts each tax that is present in the reply.
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos
-                                                      - (nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis)
-                                                      - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins)
-                                                      - (nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss)
-                                                      - (nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr)
-                                                      - (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll);
+                                                      - (nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0);
             }
             nfseDest.ValorCreditoSpecified = false;
             if (nfseOrig.PrestadorServico != null && nfseOrig.PrestadorServico.Endereco != null)
@@ -1574,11 +1576,11 @@ namespace plugins
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos
-                                                      - (nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis)
-                                                      - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins)
-                                                      - (nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss)
-                                                      - (nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr)
-                                                      - (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll);
+                                                      - (nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0);
             }
             nfseDest.ValorCreditoSpecified = false;
             if (nfseOrig.PrestadorServico != null && nfseOrig.PrestadorServico.Endereco != null)
@@ -1749,11 +1751,11 @@ namespace plugins
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos
-                                                      - (nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis)
-                                                      - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins)
-                                                      - (nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss)
-                                                      - (nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr)
-                                                      - (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll);
+                                                      - (nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0)
+                                                      - (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0);
             }
             nfseDest.ValorCreditoSpecified = false;
             if (nfseOrig.PrestadorServico != null && nfseOrig.PrestadorServico.Endereco != null)
