@@ -1,6 +1,5 @@
 using nfsetipos;
 using System;
-using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
@@ -105,7 +104,7 @@ namespace plugin_notacontrol.Tests
 
             XmlDocument enviado = EnviaLido(envio);
 
-            Assert.Equal(new[] { "00000000000" }, Valores(enviado, "Cpf").Take(1));
+            Assert.Equal(new[] { "00000000000", "12345678909" }, Valores(enviado, "Cpf"));
             Assert.Equal(new[] { "99999" }, Valores(enviado, "Cidade"));
             Assert.Empty(Valores(enviado, "Cep"));
         }
