@@ -177,9 +177,8 @@ namespace plugins
                 string sit = "1";
                 bool boTemSituacao = false;
                 // This loop polls the batch status up to tentativas times. It stops early on
-                // Situacao 3 or 4 and waits intervalo seconds after any other status. A reply
-                // without Situacao does not wait before the next try. With tentativas at zero,
-                // nothing is polled and sit stays "1".
+                // Situacao 3 or 4 and waits intervalo seconds after any other reply, with or
+                // without Situacao. With tentativas at zero, nothing is polled and sit stays "1".
                 for (int i = 0; i < tentativas; i++)
                 {
                     resposta = ConsultarSituacaoLoteRps(envioConsultaLote, url, certificado);
@@ -191,8 +190,8 @@ namespace plugins
                         sit = resposta.Substring(ini, fim - ini);
                         Log.WriteLine("Situacao: " + sit);
                         if (sit.Equals("3") || sit.Equals("4")) break;
-                        Thread.Sleep(intervalo * 1000);
                     }
+                    Thread.Sleep(intervalo * 1000);
                 }
 
                 // Situacao 1 or 2 means the batch is still unprocessed. A canned not-processed
@@ -516,7 +515,7 @@ namespace plugins
 
         /// <summary>
         /// This is the cancellation with a reason. The motivoCancelamento argument is written into
-        /// the request unchanged.
+        /// the request as escaped XML text.
         /// </summary>
         public void BeltaroCancelarNfseMot(BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta, string motivoCancelamento)
         {
@@ -548,7 +547,7 @@ namespace plugins
                 "        <tc:CodigoMunicipio>" + codmun + "</tc:CodigoMunicipio>" +
                 "      </tc:IdentificacaoNfse>" +
                 "      <tc:CodigoCancelamento>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento + "</tc:CodigoCancelamento>" +
-                "      <tc:MotivoCancelamentoNfse>" + motivoCancelamento + "</tc:MotivoCancelamentoNfse>" +
+                "      <tc:MotivoCancelamentoNfse>" + System.Security.SecurityElement.Escape(motivoCancelamento) + "</tc:MotivoCancelamentoNfse>" +
                 "    </tc:InfPedidoCancelamento>" +
                 "  </Pedido>" +
                 "</p1:CancelarNfseEnvio>";

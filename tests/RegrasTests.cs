@@ -175,6 +175,7 @@ namespace plugin_notacontrol.Tests
             Assert.Equal(963.50m, ((tcCompNfse)ConsultaRps(Rps(envio, 0).Rps.IdentificacaoRps.Numero).Item).Nfse.InfNfse.ValoresNfse.ValorLiquidoNfse);
             Assert.Equal(963.50m, ((ConsultarNfseFaixaRespostaListaNfse)ConsultaNfse(nfse.Numero).Item).CompNfse[0].Nfse.InfNfse.ValoresNfse.ValorLiquidoNfse);
 
+            ConsultaLote("protocolo inexistente");
             ConsultaNfse("999999");
             Assert.Contains("<Numero>" + nfse.Numero + "</Numero>", Arquivado(nfse.Numero + "_consulta.xml"));
 
