@@ -454,7 +454,6 @@ namespace plugins
                 Stream streamCancelamento = new MemoryStream(512000);
                 XmlSerializer xmlSerializerCancelamento = new XmlSerializer(typeof(nfse_notacontrol_cane.xsd.CancelarNfseEnvio));
                 xmlSerializerCancelamento.Serialize(streamCancelamento, cancelarNfseEnvio);
-                byte[] bufferCancelamento = new byte[streamCancelamento.Length];
 
                 Log.WriteLine("ENVIO convertido\r\n" + xmlCancelamento);
                 XmlDocument doc = new XmlDocument();
@@ -555,7 +554,6 @@ namespace plugins
             Stream streamCancelamento = new MemoryStream(512000);
             XmlSerializer xmlSerializerCancelamento = new XmlSerializer(typeof(nfse_notacontrol_cancelar_justificativa.xsd.CancelarNfseEnvio));
             xmlSerializerCancelamento.Serialize(streamCancelamento, cancelarNfseEnvio);
-            byte[] bufferCancelamento = new byte[streamCancelamento.Length];
 
             Log.WriteLine("ENVIO convertido\r\n" + xmlCancelamento);
             XmlDocument doc = new XmlDocument();
@@ -919,9 +917,6 @@ namespace plugins
                             tomNew.Endereco.Cidade = tomOld.Endereco.CodigoMunicipio;
                         }
                         tomNew.Endereco.Estado = tomOld.Endereco.Uf;
-                        // The second assignment always wins. The postal code is specified exactly
-                        // when the state is not "EX".
-                        tomNew.Endereco.CepSpecified = true;
                         tomNew.Endereco.CepSpecified = (tomOld.Endereco.Uf != "EX");
                         tomNew.Endereco.Cep = tomOld.Endereco.Cep;
                     }
@@ -1010,10 +1005,6 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_notacontrol_clrr.xsd.ConsultarLoteRpsRespostaListaMensagemRetorno))
             {
                 dest.Item = new nfsetipos.ListaMensagemRetorno();
-                // This value is overwritten by the out parameter of
-                // ConverteListaMensagemRetornoClrr. It only matters for readers of this line,
-                // because the call always assigns Situacao.
-                Situacao = 3;
                 ConverteListaMensagemRetornoClrr((nfse_notacontrol_clrr.xsd.ConsultarLoteRpsRespostaListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)dest.Item, xmlResp, out Situacao);
                 dest.Situacao = Situacao;
             }
@@ -1375,7 +1366,7 @@ namespace plugins
             nfseDest.Numero = nfseOrig.Numero; gsNumeroNota = nfseOrig.Numero;
             nfseDest.CodigoVerificacao = nfseOrig.CodigoVerificacao;
             nfseDest.DataEmissao = nfseOrig.DataEmissao;
-            if (nfseOrig.NfseSubstituida == null) nfseDest.NfseSubstituida = null; else nfseDest.NfseSubstituida = nfseOrig.NfseSubstituida;
+            nfseDest.NfseSubstituida = nfseOrig.NfseSubstituida;
             nfseDest.OutrasInformacoes = null;
             if (nfseOrig.Servico != null && nfseOrig.Servico.Valores != null)
             {
@@ -1426,13 +1417,12 @@ namespace plugins
                 infDecPrestServ.Rps.IdentificacaoRps.Serie = nfseOrig.IdentificacaoRps.Serie;
                 infDecPrestServ.Rps.IdentificacaoRps.Tipo = nfseOrig.IdentificacaoRps.Tipo;
             }
-            var dataEmi = nfseOrig.DataEmissaoRps.ToString("dd/MM/yyyy");
             System.Globalization.CultureInfo provider = System.Globalization.CultureInfo.InvariantCulture;
             // The RPS date is formatted to day precision and parsed back with the invariant
             // culture, which drops the time of day. The other two converters copy the full
             // DateTime instead.
             infDecPrestServ.Rps.DataEmissao = DateTime.ParseExact(nfseOrig.DataEmissaoRps.ToString("dd/MM/yyyy"), "dd/MM/yyyy", provider);
-            infDecPrestServ.Rps.Status = (sbyte)1;
+            infDecPrestServ.Rps.Status = 1;
             infDecPrestServ.Rps.RpsSubstituido = null;
 
             // A null Competencia throws on Trim.
@@ -1480,19 +1470,19 @@ namespace plugins
             {
                 case 1: //Tributação no município.
                 case 2: //Tributação fora do município.
-                    DadosDesc.ExigibilidadeISS = (sbyte)1;
+                    DadosDesc.ExigibilidadeISS = 1;
                     break;
                 case 3: //Isenção.
-                    DadosDesc.ExigibilidadeISS = (sbyte)3;
+                    DadosDesc.ExigibilidadeISS = 3;
                     break;
                 case 4: //Imune.
-                    DadosDesc.ExigibilidadeISS = (sbyte)5;
+                    DadosDesc.ExigibilidadeISS = 5;
                     break;
                 case 5: //Exigibilidade suspensa por decisão judicial.
-                    DadosDesc.ExigibilidadeISS = (sbyte)6;
+                    DadosDesc.ExigibilidadeISS = 6;
                     break;
                 case 6: //Exigibilidade suspensa por procedimento administrativo.
-                    DadosDesc.ExigibilidadeISS = (sbyte)7;
+                    DadosDesc.ExigibilidadeISS = 7;
                     break;
             }
             DadosDesc.MunicipioIncidenciaSpecified = false;
@@ -1566,7 +1556,7 @@ namespace plugins
             nfseDest.Numero = nfseOrig.Numero; gsNumeroNota = nfseDest.Numero;
             nfseDest.CodigoVerificacao = nfseOrig.CodigoVerificacao;
             nfseDest.DataEmissao = nfseOrig.DataEmissao;
-            if (nfseOrig.NfseSubstituida == null) nfseDest.NfseSubstituida = null; else nfseDest.NfseSubstituida = nfseOrig.NfseSubstituida;
+            nfseDest.NfseSubstituida = nfseOrig.NfseSubstituida;
             nfseDest.OutrasInformacoes = null;
             if (nfseOrig.Servico != null && nfseOrig.Servico.Valores != null)
             {
@@ -1615,7 +1605,7 @@ namespace plugins
                 infDecPrestServ.Rps.IdentificacaoRps.Tipo = nfseOrig.IdentificacaoRps.Tipo;
             }
             infDecPrestServ.Rps.DataEmissao = nfseOrig.DataEmissaoRps;
-            infDecPrestServ.Rps.Status = (sbyte)1;
+            infDecPrestServ.Rps.Status = 1;
             infDecPrestServ.Rps.RpsSubstituido = null;
 
             infDecPrestServ.Competencia = this.ConverteCompetencia(nfseOrig.Competencia.Trim());
@@ -1657,19 +1647,19 @@ namespace plugins
             {
                 case 1: //Tributação no município.
                 case 2: //Tributação fora do município.
-                    DadosDesc.ExigibilidadeISS = (sbyte)1;
+                    DadosDesc.ExigibilidadeISS = 1;
                     break;
                 case 3: //Isenção.
-                    DadosDesc.ExigibilidadeISS = (sbyte)3;
+                    DadosDesc.ExigibilidadeISS = 3;
                     break;
                 case 4: //Imune.
-                    DadosDesc.ExigibilidadeISS = (sbyte)5;
+                    DadosDesc.ExigibilidadeISS = 5;
                     break;
                 case 5: //Exigibilidade suspensa por decisão judicial.
-                    DadosDesc.ExigibilidadeISS = (sbyte)6;
+                    DadosDesc.ExigibilidadeISS = 6;
                     break;
                 case 6: //Exigibilidade suspensa por procedimento administrativo.
-                    DadosDesc.ExigibilidadeISS = (sbyte)7;
+                    DadosDesc.ExigibilidadeISS = 7;
                     break;
             }
             DadosDesc.MunicipioIncidenciaSpecified = false;
@@ -1741,7 +1731,7 @@ namespace plugins
             nfseDest.Numero = nfseOrig.Numero; gsNumeroNota = nfseDest.Numero;
             nfseDest.CodigoVerificacao = nfseOrig.CodigoVerificacao;
             nfseDest.DataEmissao = nfseOrig.DataEmissao;
-            if (nfseOrig.NfseSubstituida == null) nfseDest.NfseSubstituida = null; else nfseDest.NfseSubstituida = nfseOrig.NfseSubstituida;
+            nfseDest.NfseSubstituida = nfseOrig.NfseSubstituida;
             nfseDest.OutrasInformacoes = null;
             if (nfseOrig.Servico != null && nfseOrig.Servico.Valores != null)
             {
@@ -1790,7 +1780,7 @@ namespace plugins
                 infDecPrestServ.Rps.IdentificacaoRps.Tipo = nfseOrig.IdentificacaoRps.Tipo;
             }
             infDecPrestServ.Rps.DataEmissao = nfseOrig.DataEmissaoRps;
-            infDecPrestServ.Rps.Status = (sbyte)1;
+            infDecPrestServ.Rps.Status = 1;
             infDecPrestServ.Rps.RpsSubstituido = null;
 
             infDecPrestServ.Competencia = this.ConverteCompetencia(nfseOrig.Competencia.Trim());
@@ -1832,19 +1822,19 @@ namespace plugins
             {
                 case 1: //Tributação no município.
                 case 2: //Tributação fora do município.
-                    DadosDesc.ExigibilidadeISS = (sbyte)1;
+                    DadosDesc.ExigibilidadeISS = 1;
                     break;
                 case 3: //Isenção.
-                    DadosDesc.ExigibilidadeISS = (sbyte)3;
+                    DadosDesc.ExigibilidadeISS = 3;
                     break;
                 case 4: //Imune.
-                    DadosDesc.ExigibilidadeISS = (sbyte)5;
+                    DadosDesc.ExigibilidadeISS = 5;
                     break;
                 case 5: //Exigibilidade suspensa por decisão judicial.
-                    DadosDesc.ExigibilidadeISS = (sbyte)6;
+                    DadosDesc.ExigibilidadeISS = 6;
                     break;
                 case 6: //Exigibilidade suspensa por procedimento administrativo.
-                    DadosDesc.ExigibilidadeISS = (sbyte)7;
+                    DadosDesc.ExigibilidadeISS = 7;
                     break;
             }
             DadosDesc.MunicipioIncidenciaSpecified = false;
