@@ -94,7 +94,7 @@ namespace plugins
             // there is no certificate, it is the unsigned text as loaded.
             xmlEnvio = doc.OuterXml;
             Log.WriteLine("ENVIO assinado\r\n" + xmlEnvio);
-            ValidadorXml.ValidaXML("http://www.issnetonline.com.br/webserviceabrasf/vsd/servico_enviar_lote_rps_envio.xsd", "servico_enviar_lote_rps_envio.xsd", doc);
+            ValidadorXml.ValidaXML(NAMESPACE + "servico_enviar_lote_rps_envio.xsd", "servico_enviar_lote_rps_envio.xsd", doc);
 
             Servicos servicos = new Servicos();
             servicos.Url = url;
@@ -235,7 +235,7 @@ namespace plugins
             Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xmlEnvio);
-            ValidadorXml.ValidaXML("http://www.issnetonline.com.br/webserviceabrasf/vsd/servico_consultar_lote_rps_envio.xsd", "servico_consultar_lote_rps_envio.xsd", doc);
+            ValidadorXml.ValidaXML(NAMESPACE + "servico_consultar_lote_rps_envio.xsd", "servico_consultar_lote_rps_envio.xsd", doc);
 
             Servicos servicos = new Servicos();
             servicos.Url = url;
@@ -295,7 +295,7 @@ namespace plugins
             Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xmlEnvio);
-            ValidadorXml.ValidaXML("http://www.issnetonline.com.br/webserviceabrasf/vsd/servico_consultar_nfse_rps_envio.xsd", "servico_consultar_nfse_rps_envio.xsd", doc);
+            ValidadorXml.ValidaXML(NAMESPACE + "servico_consultar_nfse_rps_envio.xsd", "servico_consultar_nfse_rps_envio.xsd", doc);
 
             Servicos servicos = new Servicos();
             servicos.Url = url;
@@ -354,7 +354,7 @@ namespace plugins
             Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xmlEnvio);
-            ValidadorXml.ValidaXML("http://www.issnetonline.com.br/webserviceabrasf/vsd/servico_consultar_nfse_envio.xsd", "servico_consultar_nfse_envio.xsd", doc);
+            ValidadorXml.ValidaXML(NAMESPACE + "servico_consultar_nfse_envio.xsd", "servico_consultar_nfse_envio.xsd", doc);
 
             Servicos servicos = new Servicos();
             servicos.Url = url;
@@ -470,7 +470,7 @@ namespace plugins
                 }
 
                 Log.WriteLine("ENVIO assinado\r\n" + xmlCancelamento);
-                ValidadorXml.ValidaXML("http://www.issnetonline.com.br/webserviceabrasf/vsd/servico_cancelar_nfse_envio.xsd", "servico_cancelar_nfse_envio.xsd", doc);
+                ValidadorXml.ValidaXML(NAMESPACE + "servico_cancelar_nfse_envio.xsd", "servico_cancelar_nfse_envio.xsd", doc);
 
                 Servicos servicos = new Servicos();
                 servicos.Url = url;
@@ -1103,11 +1103,11 @@ namespace plugins
                 tcCompNfse[] CompNfse = new tcCompNfse[1];
                 CompNfse[0] = new tcCompNfse();
 
-                nfse_notacontrol_cnfr.xsd.ConsultarNfseRespostaListaNfse ConsultarLoteRpsRespostaPrefeitura = (nfse_notacontrol_cnfr.xsd.ConsultarNfseRespostaListaNfse)orig.Item;
+                nfse_notacontrol_cnfr.xsd.ConsultarNfseRespostaListaNfse ConsultarNfseRespostaPrefeitura = (nfse_notacontrol_cnfr.xsd.ConsultarNfseRespostaListaNfse)orig.Item;
                 CompNfse[0].Nfse = new nfsetipos.tcNfse();
                 CompNfse[0].Nfse.versao = "2.00";
                 CompNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_notacontrol_cnfr.xsd.tcInfNfse infNfseOrigem = ConsultarLoteRpsRespostaPrefeitura.CompNfse[0].Nfse.InfNfse;
+                nfse_notacontrol_cnfr.xsd.tcInfNfse infNfseOrigem = ConsultarNfseRespostaPrefeitura.CompNfse[0].Nfse.InfNfse;
                 nfsetipos.tcInfNfse infNfseNovo = CompNfse[0].Nfse.InfNfse;
                 ConverteNfseCnfr(infNfseOrigem, infNfseNovo);
 
